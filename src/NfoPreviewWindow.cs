@@ -1037,7 +1037,7 @@ namespace Mp3ReleaserModern
             }
         }
 
-        private static Encoding DetectNfoEncodingFromFile(string filePath)
+        internal static Encoding DetectNfoEncodingFromFile(string filePath)
         {
             try
             {
