@@ -17,7 +17,7 @@ internal static class Program
         var renderer = new ClassicNfoRenderer
         {
             Dock = DockStyle.Fill,
-            TextContent = args.Length > 0 ? ReadNfo(args[0]) : ""
+            TextContent = args.Length > 0 && File.Exists(args[0]) ? ReadNfo(args[0]) : ""
         };
         renderer.CopyRequested += (_, _) => CopySelection(renderer);
 
