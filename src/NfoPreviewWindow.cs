@@ -144,6 +144,12 @@ namespace Mp3ReleaserModern
                 // The renderer receives the raw value, not the normalized text.
                 _classicRenderer.TextContent = value;
 
+                if (_isStandaloneViewer)
+                {
+                    AssessBroken();
+                    UpdateBrokenUi();
+                }
+
                 if (_isStandaloneViewer && !_classicRenderEnabled)
                 {
                     RenderStandaloneDocument();
@@ -1025,7 +1031,7 @@ namespace Mp3ReleaserModern
                     "Saved fixed NFO:\n" + fixedPath,
                     "NFO Viewer",
                     MessageBoxButton.OK,
-                    MessageBoxImage.Warning);
+                    MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
