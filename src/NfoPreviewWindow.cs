@@ -916,9 +916,9 @@ namespace Mp3ReleaserModern
                 if (!string.IsNullOrWhiteSpace(_openedFilePath) && File.Exists(_openedFilePath))
                 {
                     byte[] bytes = File.ReadAllBytes(_openedFilePath);
-                    int bareCrCount = 0;
+                    int crLineEndingCount = 0;
                     int pureLfCount = 0;
-                    int pureCrLfCount = 0;
+                    int crCrLfCount = 0;
                     for (int i = 0; i < bytes.Length; i++)
                     {
                         byte b = bytes[i];
@@ -929,17 +929,17 @@ namespace Mp3ReleaserModern
                             // never counted. Both branches skip the bytes they consumed.
                             if (i + 2 < bytes.Length && bytes[i + 1] == 0x0D && bytes[i + 2] == 0x0A)
                             {
-                                pureCrLfCount++;
+                                crCrLfCount++;
                                 i += 2;
                             }
                             else if (i + 1 < bytes.Length && bytes[i + 1] == 0x0A)
                             {
-                                bareCrCount++;
+                                crLineEndingCount++;
                                 i++;
                             }
                             else
                             {
-                                bareCrCount++;
+                                crLineEndingCount++;
                             }
                         }
                         else if (b == 0x0A)
@@ -947,21 +947,21 @@ namespace Mp3ReleaserModern
                             pureLfCount++;
                         }
                     }
-                    bool trulyProper = bareCrCount == 0 && pureLfCount == 0 && pureCrLfCount == 0;
+                    bool noLineEndings = crLineEndingCount == 0 && pureLfCount == 0 && crCrLfCount == 0;
                     // CR CR LF triples count as broken, and so does text with no CR or LF at all.
-                    // CR LF pairs and lone CRs (counted in bareCrCount) and lone LFs (pureLfCount)
-                    // do not. So a file of only CR CR LF endings is broken, a plain CR LF file is
-                    // not, and an empty file is broken because it has no line endings.
-                    _isBroken = pureCrLfCount > 0 || trulyProper;
+                    // CR LF pairs and lone CRs (counted in crLineEndingCount) and lone LFs
+                    // (pureLfCount) do not. So a file of only CR CR LF endings is broken, a plain
+                    // CR LF file is not, and an empty file is broken because it has no line endings.
+                    _isBroken = crCrLfCount > 0 || noLineEndings;
                 }
                 else
                 {
-                    string norm = _nfoContent ?? "";
+                    string content = _nfoContent ?? "";
                     // With no file on disk, the same rule applies to the in-memory text. An empty
                     // text therefore also counts as broken.
-                    bool hasPattern = norm.Contains("\r\r\n");
-                    bool noLineEndings = !norm.Contains('\r') && !norm.Contains('\n');
-                    _isBroken = hasPattern || noLineEndings;
+                    bool hasCrCrLf = content.Contains("\r\r\n");
+                    bool noLineEndings = !content.Contains('\r') && !content.Contains('\n');
+                    _isBroken = hasCrCrLf || noLineEndings;
                 }
             }
             catch
