@@ -255,7 +255,6 @@ public sealed class ClassicNfoRenderer : Control
         DrawSelectionBackgrounds(e.Graphics, viewport);
 
         var hdc = e.Graphics.GetHdc();
-        var oldFont = IntPtr.Zero;
         try
         {
             SetBkMode(hdc, TransparentBkMode);
@@ -272,7 +271,7 @@ public sealed class ClassicNfoRenderer : Control
                 if (lineIndex >= _lines.Length)
                     break;
 
-                var y = (row * CharHeight);
+                var y = row * CharHeight;
                 var line = _lines[lineIndex];
                 if (firstColumn >= line.Length)
                     continue;
@@ -290,9 +289,6 @@ public sealed class ClassicNfoRenderer : Control
         }
         finally
         {
-            if (oldFont != IntPtr.Zero)
-                SelectObject(hdc, oldFont);
-
             e.Graphics.ReleaseHdc(hdc);
         }
     }
